@@ -63,7 +63,7 @@ internal static class Program
         }
     }
 
-    private static void ReadCommands(BridgeConfig config, DropQueue queue, RollingLog log, CancellationTokenSource stop)
+    internal static void ReadCommands(BridgeConfig config, DropQueue queue, RollingLog log, CancellationTokenSource stop)
     {
         while (!stop.IsCancellationRequested)
         {
