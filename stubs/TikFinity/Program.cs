@@ -15,17 +15,9 @@ _ = Task.Run(async () =>
 {
     while (true)
     {
-        var context = await listener.GetContextAsync();
-        if (!context.Request.IsWebSocketRequest)
-        {
-            context.Response.StatusCode = 400;
-            context.Response.Close();
-            continue;
-        }
-        var socket = (await context.AcceptWebSocketAsync(null)).WebSocket;
+        var socket = (await (await listener.GetContextAsync()).AcceptWebSocketAsync(null)).WebSocket;
         clients[socket] = true;
         Console.WriteLine("Client connected.");
-        _ = Drain(socket);
     }
 });
 while (Console.ReadLine() is { } line)
@@ -34,20 +26,7 @@ while (Console.ReadLine() is { } line)
     foreach (var socket in clients.Keys)
     {
         try { await socket.SendAsync(bytes, WebSocketMessageType.Text, true, CancellationToken.None); }
+        // A client that has gone is dropped at the first send that fails.
         catch (WebSocketException) { clients.TryRemove(socket, out _); }
     }
-}
-
-// Reads until the client goes, so its close is answered and it leaves the list.
-async Task Drain(WebSocket socket)
-{
-    var buffer = new byte[1024];
-    try
-    {
-        while ((await socket.ReceiveAsync(buffer, CancellationToken.None)).MessageType != WebSocketMessageType.Close) { }
-        await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
-    }
-    catch (WebSocketException) { }
-    clients.TryRemove(socket, out _);
-    Console.WriteLine("Client disconnected.");
 }
