@@ -9,7 +9,7 @@ public sealed class DropQueue
 {
     private readonly Action<LogLevel, string> _log;
     private readonly EventWaitHandle? _claimGate;
-    private readonly Queue<(SupplyDrop Drop, long ReadyTicks)> pending = new();
+    private readonly Queue<(SupplyDrop Drop, long ReadyTicks)> _pending = new();
 
     public DropQueue(Action<LogLevel, string> log, EventWaitHandle? claimGate = null)
     {
@@ -20,37 +20,37 @@ public sealed class DropQueue
     public void Add(SupplyDrop drop)
     {
         // TickCount64 is monotonic, so wall-clock changes do not stretch or shorten the delay.
-        lock (pending) pending.Enqueue((drop, Environment.TickCount64 + drop.DeliveryDelayMs));
+        lock (_pending) _pending.Enqueue((drop, Environment.TickCount64 + drop.DeliveryDelayMs));
     }
 
     public SupplyDrop? Claim()
     {
-        lock (pending)
+        lock (_pending)
         {
             // Only the head is checked, so a later parcel with a shorter delay still waits behind
             // it.
-            if (!pending.TryPeek(out var next) || next.ReadyTicks > Environment.TickCount64) return null;
+            if (!_pending.TryPeek(out var next) || next.ReadyTicks > Environment.TickCount64) return null;
             _claimGate?.Set();
-            return pending.Dequeue().Drop;
+            return _pending.Dequeue().Drop;
         }
     }
 
     internal void RetireClaim()
     {
-        lock (pending) _claimGate?.Reset();
+        lock (_pending) _claimGate?.Reset();
     }
 
     public void Clear(string reason)
     {
         int removed;
-        lock (pending)
+        lock (_pending)
         {
             // WaitOne(0) on the auto-reset gate also consumes the signal, so the awaited parcel is
             // counted and cancelled once.
             var waitingInGame = _claimGate?.WaitOne(0) == true;
-            removed = pending.Count + (waitingInGame ? 1 : 0);
+            removed = _pending.Count + (waitingInGame ? 1 : 0);
             if (waitingInGame) _log(LogLevel.Info, reason + ": cancelled a parcel awaiting game placement.");
-            while (pending.TryDequeue(out var drop)) _log(LogLevel.Info, $"Action for {drop.Drop.Viewer} ({drop.Drop.GiftName}): cancelled by {reason}.");
+            while (_pending.TryDequeue(out var drop)) _log(LogLevel.Info, $"Action for {drop.Drop.Viewer} ({drop.Drop.GiftName}): cancelled by {reason}.");
         }
         _log(LogLevel.Info, $"{reason}: cleared {removed} queued parcel(s).");
     }

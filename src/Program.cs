@@ -91,7 +91,7 @@ internal static class Program
 /// </summary>
 internal sealed class RollingLog
 {
-    private readonly object sync = new();
+    private readonly object _sync = new();
     private static readonly UTF8Encoding Utf8 = new(false);
     private const int MaxBytes = 1 * 1024 * 1024;
     private readonly string _path;
@@ -111,7 +111,7 @@ internal sealed class RollingLog
         var clean = new string(message.Take(4096).Select(c => char.IsControl(c) ? ' ' : c).ToArray());
         var line = $"{DateTimeOffset.Now:yyyy-MM-dd HH:mm:ss zzz} [{severity}] {clean}{Environment.NewLine}";
         // Keeps rotation and append together across the pipe, listener and command threads.
-        lock (sync)
+        lock (_sync)
         {
             var info = new FileInfo(_path);
             if (info.Exists && info.Length + Utf8.GetByteCount(line) > MaxBytes)
