@@ -34,16 +34,16 @@ public sealed class GiftRouter
                 _log(LogLevel.Info, "Gift ignored: missing data.");
                 return;
             }
-            Child(data, "giftDetails", out var itemDetails);
+            Child(data, "giftDetails", out var giftDetails);
             Child(data, "user", out var user);
             // Field locations vary between payloads, so each value falls back through several
             // places; the first non-blank one wins.
-            var gift = ReadText(data, "giftName") ?? ReadText(itemDetails, "giftName");
+            var gift = ReadText(data, "giftName") ?? ReadText(giftDetails, "giftName");
             var viewer = ReadText(user, "nickname") ?? ReadText(data, "nickname") ?? ReadText(data, "uniqueId") ??
                          ReadText(user, "uniqueId") ?? "unknown viewer";
             // Missing, unparsable, zero or negative counts become 1.
             var repeatCount = Math.Max(1, ReadInt(data, "repeatCount") ?? 1);
-            var giftType = ReadInt(data, "giftType") ?? ReadInt(itemDetails, "giftType");
+            var giftType = ReadInt(data, "giftType") ?? ReadInt(giftDetails, "giftType");
             // A streakable gift (type 1, or type unknown) is queued only once repeatEnd is true;
             // an absent repeatEnd counts as finished. Frames with repeatEnd false, false, true
             // give one parcel carrying the last repeatCount.

@@ -13,13 +13,13 @@ public sealed class TikFinityListener
     private const int ReconnectDelayMs = 3000;
 
     private readonly BridgeConfig _config;
-    private readonly GiftRouter _gifts;
+    private readonly GiftRouter _router;
     private readonly Action<LogLevel, string> _log;
 
-    public TikFinityListener(BridgeConfig config, GiftRouter gifts, Action<LogLevel, string> log)
+    public TikFinityListener(BridgeConfig config, GiftRouter router, Action<LogLevel, string> log)
     {
         _config = config;
-        _gifts = gifts;
+        _router = router;
         _log = log;
     }
 
@@ -62,7 +62,7 @@ public sealed class TikFinityListener
                     }
                     if (oversized) _log(LogLevel.Info, "Ignored a TikFinity message larger than 1 MiB.");
                     else if (result.MessageType == WebSocketMessageType.Text)
-                        _gifts.Handle(Encoding.UTF8.GetString(message.GetBuffer(), 0, (int)message.Length));
+                        _router.Handle(Encoding.UTF8.GetString(message.GetBuffer(), 0, (int)message.Length));
                 }
             }
             catch (OperationCanceledException) when (stop.IsCancellationRequested)
