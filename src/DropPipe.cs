@@ -48,7 +48,7 @@ public sealed class DropPipe
                         claimed = null;
                         continue;
                     }
-                    if (buffer[0] != (byte)'P') throw new InvalidDataException("Unexpected poll byte.");
+                    if (buffer[0] != 'P') throw new InvalidDataException("Unexpected poll byte.");
                     claimed = _queue.Claim();
                     buffer[0] = claimed is null ? (byte)0 : (byte)1;
                     await pipe.WriteAsync(buffer, stop);

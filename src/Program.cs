@@ -93,7 +93,7 @@ internal sealed class RollingLog
 {
     private readonly object _sync = new();
     private static readonly UTF8Encoding Utf8 = new(false);
-    private const int MaxBytes = 1 * 1024 * 1024;
+    private const int MaxBytes = 1024 * 1024;
     private readonly string _path;
     private readonly LogLevel _level;
 
