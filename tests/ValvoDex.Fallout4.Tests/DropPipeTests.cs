@@ -32,7 +32,7 @@ public sealed class DropPipeTests : IDisposable
     }
 
     [Fact]
-    public async Task Run_AnswersPollsAndLogsSpawn()
+    public async Task Run_AnswersPollsAndLogsSpawnOrFailure()
     {
         using var hook = Connect();
         Assert.Equal(0, await Send(hook, 'P'));
@@ -40,16 +40,10 @@ public sealed class DropPipeTests : IDisposable
         Assert.Equal(1, await Send(hook, 'P'));
         await hook.WriteAsync("S"u8.ToArray());
         _log.WaitFor("Action for alice (Rose): parcel spawned.");
-    }
-
-    [Fact]
-    public async Task Run_LogsFailedDrop()
-    {
-        using var hook = Connect();
-        _queue.Add(new SupplyDrop("Rose", "alice", 1, 0));
+        _queue.Add(new SupplyDrop("Rose", "bob", 1, 0));
         Assert.Equal(1, await Send(hook, 'P'));
         await hook.WriteAsync("F"u8.ToArray());
-        _log.WaitFor("Action for alice (Rose): parcel cancelled or game refused the drop.");
+        _log.WaitFor("Action for bob (Rose): parcel cancelled or game refused the drop.");
     }
 
     [Fact]
